@@ -1,0 +1,4 @@
+namespace Solveto.Data.Dso
+{
+	public delegate void DatabaseEventHandler(object sender, DatabaseEventArgs e);
+}

@@ -1,0 +1,28 @@
+using System.Collections;
+
+namespace Solveto.Data.DbInfo
+{
+	public class TableInfoCollection : OleDbSchemaTable
+	{
+		private Hashtable _tables;
+		
+		public override void Refresh()
+		{
+			foreach(TableInfo ti in _tables.Values) ti.Dispose();
+			_tables.Clear();
+			base.Refresh();
+		}
+		
+		public TableInfo this[string name] {
+			get {
+				TableInfo tab = (TableInfo)_tables[name];
+				if(tab != null) return tab;
+				System.Data.DataRow r = FindRow(name);
+				if(r == null) return null;
+				tab = new TableInfo(ConnectionInfo, r);
+				_tables[name] = tab;
+				return tab;
+			}
+		}
+	}
+}
