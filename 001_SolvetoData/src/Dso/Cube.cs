@@ -82,7 +82,7 @@ namespace Solveto.Data.Dso {
 			DateTime start = DateTime.Now;
 			InvokeMethod("Process");
 			Trace.WriteLine("Processing cube " + Name + " completed", "DSO");
-			Trace.WriteLine(String.Format("Processing cube {1} elapsed: {0:HH:mm:ss}", DateTime.Now - start, Name), "TIME");
+			Trace.WriteLine(String.Format("Processing cube {1} elapsed: {0:hh\\:mm\\:ss}", DateTime.Now - start, Name), "TIME");
 		}
 
 		enum AggregatesTypes {

@@ -79,7 +79,7 @@ namespace Solveto.Data.Dso {
 			DateTime start = DateTime.Now;
 			InvokeMethod("Process");
 			Trace.WriteLine("Processing database " + Name + " completed", "DSO");
-			Trace.WriteLine(String.Format("Processing database {1} elapsed: {0:HH:mm:ss}", DateTime.Now - start, Name), "TIME");
+			Trace.WriteLine(String.Format("Processing database {1} elapsed: {0:hh\\:mm\\:ss}", DateTime.Now - start, Name), "TIME");
 		}
 
 		public Cube CreateCubeObject(object index) {

@@ -68,7 +68,7 @@ public class HashIndex : IDisposable
 	private void RemoveIndex(DataRow row)
 	{
 		DataColumn key = Column;
-		object v = row[key];
+		object v = row[key, DataRowVersion.Current];
 		object r = _hash[v];
 		if (r == null) return;
 		_hash.Remove(v);

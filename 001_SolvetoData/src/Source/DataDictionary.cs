@@ -204,6 +204,7 @@ namespace Solveto.Data
 		
 		protected void RequireValueColumn()
 		{
+			EnsureLoad();
 			if (ValueColumn == null)
 				throw new InvalidOperationException("No value colum is set");
 		}

@@ -70,7 +70,7 @@ namespace WwwLog {
                         Update(table);
                         da.Update(table);
                         TimeSpan t = DateTime.Now - dt;
-                        Trace.WriteLine(String.Format("Browser update elapsed {0:HH:mm:ss} ({2} lines, {1:F4}/line)", t, t.TotalSeconds / table.Rows.Count, table.Rows.Count), "TIME");
+                        Trace.WriteLine(String.Format("Browser update elapsed {0:hh\\:mm\\:ss} ({2} lines, {1:F4}/line)", t, t.TotalSeconds / table.Rows.Count, table.Rows.Count), "TIME");
                     }
                 }
             }

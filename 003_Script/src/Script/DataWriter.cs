@@ -96,6 +96,7 @@ namespace WwwLog {
                     }
                     return;
                 }
+                name = name.Substring(0, name.Length-1).TrimEnd();
             } else if (splitted.Length != 2) {
                 throw new System.ApplicationException("Expression must be in the form of name=value");
             } else {

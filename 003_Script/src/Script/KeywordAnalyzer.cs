@@ -58,11 +58,11 @@ namespace WwwLog {
                                             }
                                         }
                                         TimeSpan t = DateTime.Now - startTime;
-                                        Trace.WriteLine(String.Format("Keyword parsing elapsed {0:HH:mm:ss} ({2} keywords, {1:F4}/keyword)", t, t.TotalSeconds / n, n), "TIME");
+                                        Trace.WriteLine(String.Format("Keyword parsing elapsed {0:hh\\:mm\\:ss} ({2} keywords, {1:F4}/keyword)", t, t.TotalSeconds / n, n), "TIME");
                                         table.DefaultDataAdapter.Update(dstTable);
                                         dataAdapter.Update(srcTable);
                                         t = DateTime.Now - startTime;
-                                        Trace.WriteLine(String.Format("Keyword update elapsed {0:HH:mm:ss} ({2} keywords, {1:F4}/keyword)", t, t.TotalSeconds / n, n), "TIME");
+                                        Trace.WriteLine(String.Format("Keyword update elapsed {0:hh\\:mm\\:ss} ({2} keywords, {1:F4}/keyword)", t, t.TotalSeconds / n, n), "TIME");
                                     }
                                 }
                             }
@@ -74,7 +74,7 @@ namespace WwwLog {
 
         public void GetKeywords(OleDbConnection connection) {
             OleDbCommand cmd = connection.CreateCommand();
-            cmd.CommandText = "SELECT id, Value, Count(FK_cs_Referer_) As [Count] FROM cs_Referer_ INNER JOIN wwwlog ON cs_Referer_.id=wwwlog.FK_cs_Referer_ GROUP BY id, Value";
+            cmd.CommandText = "SELECT cs_Referer_.id, cs_Referer_.Value, Count(FK_cs_Referer_) As [Count] FROM cs_Referer_ INNER JOIN wwwlog ON cs_Referer_.id=wwwlog.FK_cs_Referer_ GROUP BY cs_Referer_.id, cs_Referer_.Value";
             cmd.CommandType = CommandType.Text;
             OleDbDataReader rs = cmd.ExecuteReader();
             while (rs.Read()) {

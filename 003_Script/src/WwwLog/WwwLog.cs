@@ -416,7 +416,7 @@ namespace WwwLog
 				}
 			}
 
-			Trace.WriteLine(String.Format("Overwrite check elapsed {0:HH:mm:ss}", DateTime.Now - t0), "TIME");
+			Trace.WriteLine(String.Format("Overwrite check elapsed {0:hh\\:mm\\:ss}", DateTime.Now - t0), "TIME");
 			return alreadyRead;
 		}
 
@@ -478,7 +478,7 @@ namespace WwwLog
 					TotalLinesRead += read;
 					DateTime dtEnd = DateTime.Now;
 					TimeSpan elapsed = dtEnd - dtStart;
-					Trace.WriteLine(String.Format("{0:HH:mm:ss} ({2} lines, {1:F4}/line) for file {3}", elapsed, elapsed.TotalSeconds/read, read, path), "TIME");
+					Trace.WriteLine(String.Format("{0:hh\\:mm\\:ss} ({2} lines, {1:F4}/line) for file {3}", elapsed, elapsed.TotalSeconds/read, read, path), "TIME");
 				} catch (Exception e) {
 					try {
 						DeleteCurrentFile();
@@ -721,7 +721,7 @@ namespace WwwLog
 						if (readerCount % TimeTickPerLines == 0)
 						{
 							TimeSpan elapsed = DateTime.Now - dtTick;
-							Trace.WriteLine(String.Format("{0:HH:mm:ss} ({2} lines, {1:F4}/line)", elapsed, elapsed.TotalSeconds/TimeTickPerLines, TimeTickPerLines), "TIME.TICK");
+							Trace.WriteLine(String.Format("{0:hh\\:mm\\:ss} ({2} lines, {1:F4}/line)", elapsed, elapsed.TotalSeconds/TimeTickPerLines, TimeTickPerLines), "TIME.TICK");
 							dtTick = DateTime.Now;
 						}
 					}
@@ -811,7 +811,7 @@ namespace WwwLog
 			}
 
 			TimeSpan elapsed = DateTime.Now - t0;
-			Trace.WriteLine(String.Format("{0:HH:mm:ss} ({2} lines, {1:F4}/line) for directory {3}", elapsed, elapsed.TotalSeconds/TotalLinesRead, TotalLinesRead, path), "TIME");
+			Trace.WriteLine(String.Format("{0:hh\\:mm\\:ss} ({2} lines, {1:F4}/line) for directory {3}", elapsed, elapsed.TotalSeconds/TotalLinesRead, TotalLinesRead, path), "TIME");
 		}
 
 		private void MoveToSubDirectory(string dir, string filename)
@@ -1202,6 +1202,18 @@ namespace WwwLog
 			public BuildNoSqlServer()
 			{
 			}
+		}
+	}
+
+	/// <summary>
+	/// NCSA common and combined log format: %h %l %u [%t] "%r" %>s %b [ "%{Referer}i" "%{User-agent}i"]
+	/// </summary>
+	public class RegexNcsaFormat : Regex
+	{
+		public RegexNcsaFormat()
+			: base(@"^(?<c_ip>\S+) \S+ (?<cs_username>\S+) \[(?<date>[^\]]+) (?<tz>[+-]\d{4})\] ""(?<cs_method>\S+) (?<url>\S+)[^""]*"" (?<sc_status>\d+) (?:(?<sc_bytes>\d+)|-)(?: ""(?<cs_Referer_>[^""]*)"" ""(?<cs_User_Agent_>[^""]*)"")?",
+			RegexOptions.ExplicitCapture | RegexOptions.Compiled)
+		{
 		}
 	}
 }

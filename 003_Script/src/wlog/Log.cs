@@ -1,5 +1,4 @@
 using System;
-using Solveto.Utility;
 
 namespace WwwLog
 {

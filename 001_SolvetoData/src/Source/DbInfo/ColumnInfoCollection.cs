@@ -8,6 +8,12 @@ namespace Solveto.Data.DbInfo
 	{
 		private Hashtable _columns;
 
+		internal ColumnInfoCollection(ConnectionInfo cninfo, string catalog, string schema, string table)
+			: base(cninfo, System.Data.OleDb.OleDbSchemaGuid.Columns, "COLUMN_NAME", null, new object[]{catalog, schema, table})
+		{
+			_columns = new Hashtable();
+		}
+
 		internal ColumnInfoCollection(TableInfo info) : this(info.ConnectionInfo, info.CatalogName, info.SchemaName, info.TableName)
 		{
 		}

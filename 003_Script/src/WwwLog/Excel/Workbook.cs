@@ -33,7 +33,7 @@ namespace WwwLog.Excel {
                                 }
                                 newConnection = Solveto.Data.ConnectionUtility.ShowDialog(newConnection);
                             } else if (serverName == "??") {
-                                newConnection = Solveto.Data.ConnectionUtility.ShowDialog(null);
+                                newConnection = Solveto.Data.ConnectionUtility.ShowDialog((string)null);
                             } else {
                                 newConnection = Solveto.Data.ConnectionUtility.ChangeConnectionString(connection, serverName, databaseName);
                             }

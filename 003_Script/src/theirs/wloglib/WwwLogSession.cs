@@ -61,7 +61,7 @@ namespace WwwLog
 
 				Trace.WriteLine(cmdSelect.CommandText, "SQL");
 				OleDbDataReader reader = cmdSelect.ExecuteReader();
-				Trace.WriteLine(string.Format("SQL for session tracking elapsed {0:HH:mm:ss}", DateTime.Now-sws), "TIME.TICK");
+				Trace.WriteLine(string.Format("SQL for session tracking elapsed {0:hh\\:mm\\:ss}", DateTime.Now-sws), "TIME.TICK");
 
 				try {
 					cmdBeginTransaction.ExecuteNonQuery();
@@ -84,7 +84,7 @@ namespace WwwLog
 						}
 						if (rows % 10000 == 0) {
 							TimeSpan ts1 = DateTime.Now - sws;
-							Trace.WriteLine(string.Format("Session tracking elapsed {0:HH:mm:ss} ({2} rows, {1:F4}/row)", ts1, ts1.TotalSeconds/rows, rows), "TIME.TICK");
+							Trace.WriteLine(string.Format("Session tracking elapsed {0:hh\\:mm\\:ss} ({2} rows, {1:F4}/row)", ts1, ts1.TotalSeconds/rows, rows), "TIME.TICK");
 						}
 
 						Session session = GetSession(dt, ipio, user_agentio);
@@ -120,7 +120,7 @@ namespace WwwLog
 			}
 
 			TimeSpan ts = (DateTime.Now - sws);
-			Trace.WriteLine(string.Format("Session tracking elapsed {0:HH:mm:ss} ({2} rows, {1:F4}/row)", ts, ts.TotalSeconds/rows, rows), "TIME");
+			Trace.WriteLine(string.Format("Session tracking elapsed {0:hh\\:mm\\:ss} ({2} rows, {1:F4}/row)", ts, ts.TotalSeconds/rows, rows), "TIME");
 			Trace.WriteLine(string.Format("{0} sessions found, {1} timeout, {2} entries changed", SessionCount, SessionTimeoutCount, nupdate), "SESSION");
 
 		}
@@ -192,7 +192,7 @@ namespace WwwLog
 			foreach (string key in list) {
 				_str2id.Remove(key);
 			}
-			Trace.WriteLine(string.Format("Removing expired sessions elapsed {0:HH:mm:ss} ({1} -> {2})", DateTime.Now-sws, n, _str2id.Count), "TIME.TICK");
+			Trace.WriteLine(string.Format("Removing expired sessions elapsed {0:hh\\:mm\\:ss} ({1} -> {2})", DateTime.Now-sws, n, _str2id.Count), "TIME.TICK");
 		}
 
 		public static void Clear()

@@ -6,6 +6,12 @@ namespace Solveto.Data.DbInfo
 	{
 		private Hashtable _tables;
 		
+		internal TableInfoCollection(ConnectionInfo cninfo, string tableType)
+			: base(cninfo, System.Data.OleDb.OleDbSchemaGuid.Tables, "TABLE_NAME", null, new object[]{null, null, null, tableType})
+		{
+			_tables = new Hashtable();
+		}
+
 		public override void Refresh()
 		{
 			foreach(TableInfo ti in _tables.Values) ti.Dispose();
