@@ -203,6 +203,7 @@ public class CommandTests
 			var run = Run(dir, "-d", "wwwlog.mdb", "-n", "-e", "HostnameLookups=None", "-u", "http://localhost:" + port + "/logs", "-y", "2", "logs");
 			Assert.Equal(0, run.Code);
 			Assert.Contains("Got new master log file: ex061204.log", run.Output);
+			Assert.Contains("HTTP.ERROR: Searching master log file failed: ex061203.log: NotFound", run.Output);
 			Assert.Equal(new[] { "/1", "/2", "/4" }, Texts(Mdb, "cs_uri_stem"));
 			Assert.True(File.Exists(Path.Combine(logs, "ex061204.log")));
 		}
@@ -233,7 +234,6 @@ public class CommandTests
 		Assert.Equal(0, run.Code);
 		Assert.DoesNotContain("Creating", run.Output);
 		Assert.Equal(3, Rows(Mdb, "SELECT * FROM Keyword").Count);
-		Assert.Contains("Built-in command Nothing not found", Run(dir, "-d", "wwwlog.mdb", "-x", "!Nothing").Output);
 	}
 
 	[Fact]

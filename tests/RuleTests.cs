@@ -63,4 +63,12 @@ public class RuleTests
 		Assert.Contains("Deleting current file in database: ex061202.log", run.Output);
 		Assert.Equal(new[] { "/ok" }, Texts(Mdb, "cs_uri_stem"));
 	}
+
+	[Fact]
+	public void Mistakes_EndInTheCodesOwnMessage()
+	{
+		Assert.Contains("Exception: No database specified", Run(dir, "-x", "SELECT 1").Output);
+		Assert.Contains("Exception: File not found", Run(dir, "-d", "wwwlog.mdb", "missing.log").Output);
+		Assert.Contains("Exception: Built-in command Nothing not found", Run(dir, "-d", "wwwlog.mdb", "-x", "!Nothing").Output);
+	}
 }

@@ -874,7 +874,7 @@ namespace WwwLog
 					Trace.WriteLine("Got new master log file: " + filename, "HTTP");
 					noFileDays = MasterSearchDays;
 				} catch (WebException e) {
-					Trace.WriteLine("Searching master log file failed: " + filename + ": " + ((HttpWebResponse)e.Response).StatusCode, "HTTP.ERRROR");
+					Trace.WriteLine("Searching master log file failed: " + filename + ": " + ((HttpWebResponse)e.Response).StatusCode, "HTTP.ERROR");
 					if (e.Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.NotFound)
 					{
 						if (--noFileDays <= 0)
