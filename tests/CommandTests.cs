@@ -148,6 +148,12 @@ public class CommandTests
 	{
 		var run = Run(dir, "-d", "wwwlog.mdb", "-n", "-m", "site,filename", "-T", "SQL", Log1());
 		Assert.Matches(@"SELECT TOP 1 \* FROM \[wwwlog\] WHERE \[FK_site\]=\d+ AND \[FK_filename\]=\d+\r?\n", run.Output);
+
+		// a column of wwwlog that holds its text itself
+		Run(dir, "-d", "note.mdb", "-x", "ALTER TABLE wwwlog ADD COLUMN note nvarchar(50)");
+		Assert.Contains("Reading file", Run(dir, "-d", "note.mdb", "-n", "-e", "note=a", "-m", "note", "ex061201.log").Output);
+		Assert.Contains("Skipping file", Run(dir, "-d", "note.mdb", "-n", "-e", "note=a", "-m", "note", "ex061201.log").Output);
+		Assert.Equal(new[] { "a", "a" }, Rows(Path.Combine(dir, "note.mdb"), "SELECT note FROM wwwlog"));
 	}
 
 	[Fact]
@@ -219,14 +225,18 @@ public class CommandTests
 		Run(dir, "-d", "wwwlog.mdb", "-n", Log1());
 		File.WriteAllText(Path.Combine(dir, "fix.sql"), "; a comment\nUPDATE wwwlog SET sc_status=410 \\\n WHERE sc_status=404\n-SELECT * FROM NoSuchTable\n");
 		var run = Run(dir, "-d", "wwwlog.mdb", "-x", "CREATE PROCEDURE AutoMark AS UPDATE wwwlog SET sc_bytes=7 WHERE sc_status=410",
-			"-x", "CREATE PROCEDURE Other AS DELETE FROM wwwlog", "-x", "<fix.sql", "-x", "^Auto", "-x", "!keyword", "-x", "SELECT * FROM Nowhere");
+			"-x", "CREATE PROCEDURE Other AS DELETE FROM wwwlog", "-x", "<fix.sql", "-x", "^Auto", "-x", "!keyword");
 		Assert.Equal(0, run.Code);
 		Assert.Contains("Executing stored procedure: AutoMark", run.Output);
 		Assert.DoesNotContain("procedure: Other", run.Output);
-		Assert.Contains("SQL FAILED: ", run.Output);
 		Assert.DoesNotContain("NoSuchTable", run.Output);
 		Assert.Contains("web\t1", run.Output);
 		Assert.Equal(new[] { "200|1234", "410|7" }, Rows(Mdb, "SELECT sc_status, sc_bytes FROM wwwlog ORDER BY id"));
+		// a failed statement ends wlog with an error, and what follows it is not done
+		run = Run(dir, "-d", "wwwlog.mdb", "-x", "SELECT * FROM Nowhere", "-x", "DELETE FROM wwwlog");
+		Assert.Equal(1, run.Code);
+		Assert.Contains("SQL FAILED: ", run.Output);
+		Assert.Equal(2, Rows(Mdb, "SELECT * FROM wwwlog").Count);
 
 		run = Run(dir, "-d", "wwwlog.mdb", "-x", "!ClearKeywords");
 		Assert.Empty(Rows(Mdb, "SELECT * FROM Keyword"));

@@ -67,6 +67,10 @@ public class LibraryTests
 
 		Assert.Throws<ApplicationException>(() => info.UpdateSchema(Xml("<schema><index /></schema>"), true));
 		connection.Dispose();
+
+		var own = new ConnectionInfo(Jet.GetConnectionString(mdb));
+		own.Dispose();
+		Assert.Equal(ConnectionState.Closed, own.Connection.State);
 	}
 
 	[Fact]
@@ -96,6 +100,9 @@ public class LibraryTests
 		Assert.Equal(new[] { "a|3" }, Rows(mdb, "SELECT Name, Value FROM Setting"));
 		Assert.Equal("3", new DataDictionary(connection, "Setting", "Name", "Value").GetString("a"));
 		Assert.Throws<InvalidOperationException>(() => settings.GetId("a"));
+		settings.Clear();
+		settings.Update();
+		Assert.Empty(Rows(mdb, "SELECT Name FROM Setting"));
 		connection.Dispose();
 	}
 
@@ -112,6 +119,24 @@ public class LibraryTests
 		table.Rows[0]["Name"] = "b";
 		Assert.Same(table.Rows[0], index["b"]);
 		Assert.Null(index["a"]);
+		table.AcceptChanges();
+		table.Rows[0]["Name"] = "x";
+		table.RejectChanges();
+		Assert.Same(table.Rows[0], index["b"]);
+		Assert.Null(index["x"]);
+	}
+
+	public class Doubler
+	{
+		public void Twice(ref object value) { value = (int)value * 2; }
+	}
+
+	[Fact]
+	public void ComLateBindObject_RefArgumentComesBack()
+	{
+		object value = 21;
+		new ComLateBindObject(new Doubler()).InvokeMethod("Twice", ref value);
+		Assert.Equal(42, value);
 	}
 
 	[Fact]
@@ -127,6 +152,8 @@ public class LibraryTests
 		Assert.Equal("0,1", ((XmlElement)xml.SelectSingleNode("column[@name='id']")).GetAttribute("identity"));
 		Assert.Equal("20", ((XmlElement)xml.SelectSingleNode("column[@name='Name']")).GetAttribute("length"));
 		Assert.Equal("id", ((XmlElement)xml.SelectSingleNode("index")).GetAttribute("columns"));
+		table.PrimaryKey = new[] { id, table.Columns["Name"] };
+		Assert.Equal("id,Name", ((XmlElement)Xml(TableInfo.GetSchemaXml(table)).DocumentElement.SelectSingleNode("index")).GetAttribute("columns"));
 
 		string val = "abcdef";
 		Assert.True(ColumnInfo.Trim(ref val, 3));
@@ -174,6 +201,9 @@ public class LibraryTests
 		parser.AppendArguments("prog file2", false);
 		parser.ReadToEnd();
 		Assert.Equal(new[] { "file1", "file2" }, parser.Arguments);
+		parser.AppendArguments("prog file3", true);
+		Assert.Equal(new[] { "file1", "file2", "file3" }, parser.Arguments);
+		Assert.Equal(new[] { "-", "x" }, new CommandLineParser(options, "prog - x", true).Arguments);
 		Assert.True(parser.HasOption('a'));
 		Assert.False(parser.HasOption('x'));
 		Assert.Equal("val", parser.GetString('b'));
@@ -194,7 +224,7 @@ public class LibraryTests
 		filter.ParseOptions("-*");
 		filter.WriteLine("o", "B");
 		filter.Flush();
-		Assert.Equal("A: m\nm\nB: n\nC: n\n", text.ToString().Replace("\r", ""));
+		Assert.Equal("A: m\nm\nC: n\n", text.ToString().Replace("\r", ""));
 	}
 
 	[Fact]

@@ -15,6 +15,7 @@ namespace Solveto.Data.Dso {
 		public readonly Database Database;
 
 		public Cube(string serverName, string databaseName, string name) : this(new Database(serverName, databaseName), name) {
+			ServerName = serverName;
 			DisposeDatabaseOnDispose = true;
 		}
 		private bool DisposeDatabaseOnDispose = false;
@@ -178,7 +179,11 @@ namespace Solveto.Data.Dso {
 				DeleteDimension(cubeDimensions, fullName);
 				DeleteDimension(dbDimensions, name);
 				DeleteDimension(dbDimensions, fullName);
-				if (node.SelectSingleNode("level") == null) return;
+				if (node.SelectSingleNode("level") == null) {
+					foreach (MDStore cubeDims in sharedCubes)
+						cubeDims.Dispose();
+					return;
+				}
 
 				bool isShared = ConnectionInfo.ToBoolean(node.Attributes["isShared"]);
 				DeleteDimension(dbDimensions, (isShared) ? fullName : name);
@@ -192,12 +197,11 @@ namespace Solveto.Data.Dso {
 					cubeDimension.Create(node);
 					cubeDimension.Update();
 					cubeDimensions.AddNew(name);
-					if (isShared) {
-						// add shared dimensions to other cubes
-						foreach (MDStore cubeDims in sharedCubes) {
+					// add shared dimensions to other cubes
+					foreach (MDStore cubeDims in sharedCubes) {
+						if (isShared)
 							cubeDims.AddNew(name);
-							cubeDims.Dispose();
-						}
+						cubeDims.Dispose();
 					}
 				}
 			} // cubeDimentions
@@ -218,9 +222,9 @@ namespace Solveto.Data.Dso {
 				// open cubes
 				using (Cube cube = Database.CreateCubeObject(i + 1)) {
 					MDStore cubeDims = new MDStore(cube.GetProperty("Dimensions"));
-					if (!cube.DeleteDimension(cubeDims, name))
+					if (!cube.DeleteDimension(cubeDims, name) || cube.Name == Name)
 						cubeDims.Dispose();
-					else if (cube.Name != Name)
+					else
 						shared.Add(cubeDims);
 				}
 			}
@@ -236,6 +240,7 @@ namespace Solveto.Data.Dso {
 					command.Attach(cmds.AddNew(name));
 				SetPropertyEnum(command, "CommandType", node, typeof(CommandTypes));
 				command.SetProperty("Statement", node.Attributes["statement"].Value);
+				command.Dispose();
 			}
 		}
 
@@ -286,6 +291,7 @@ namespace Solveto.Data.Dso {
 				for (int i = 0; i < cubeDims.Count; i++) {
 					Dimension dim = new Dimension(cubeDims[i + 1]);
 					dim.WriteXml(writer, "\t\t");
+					dim.Dispose();
 				}
 			} // cubeDims
 			writer.WriteLine("\t</dimensions>");
@@ -300,6 +306,7 @@ namespace Solveto.Data.Dso {
 					WriteXml(writer, cmd, "CommandType", CommandTypes.cmdUnknown);
 					WriteXml(writer, cmd, "Statement");
 					writer.WriteLine(" />");
+					cmd.Dispose();
 				}
 			} // cmds
 			writer.WriteLine("\t</commands>");
@@ -373,12 +380,12 @@ namespace Solveto.Data.Dso {
 
 		internal static void WriteXml(TextWriter writer, ComLateBindObject obj, string propertyName, object defaultValue, Type enumType) {
 			object value = obj.GetProperty(propertyName);
-			if (value == null || value == defaultValue)
+			if (value == null || (defaultValue != null && value.Equals(Convert.ChangeType(defaultValue, value.GetType()))))
 				return;
 			string strAttrName = Char.ToLower(propertyName[0]) + propertyName.Substring(1);
 			if (enumType != null)
 				value = Enum.GetName(enumType, value);
-			writer.Write(" " + strAttrName + "='" + value.ToString() + "'");
+			writer.Write(" " + strAttrName + "='" + System.Security.SecurityElement.Escape(value.ToString()) + "'");
 		}
 		#endregion
 	}

@@ -176,6 +176,7 @@ namespace Solveto.Data.Dso {
 				Cube.WriteXml(writer, level, "Grouping", GroupingValues.groupingNone);
 				Cube.WriteXml(writer, level, "EstimatedSize", 1);
 				writer.WriteLine(" />");
+				level.Dispose();
 			}
 			writer.WriteLine(indent + "</dimension>");
 		}

@@ -31,6 +31,7 @@ public class HashIndex : IDisposable
 
 	public void Dispose()
 	{
+		this.AutoUpdate = false;
 	}
 
 	/// <summary>
@@ -110,6 +111,10 @@ public class HashIndex : IDisposable
 			case System.Data.DataRowAction.Change:
 				this.RemoveIndex(e.Row);
 				break;
+			case DataRowAction.Rollback:
+				if (e.Row.HasVersion(DataRowVersion.Current))
+					this.RemoveIndex(e.Row);
+				break;
 			default:
 				break;
 		}
@@ -122,6 +127,10 @@ public class HashIndex : IDisposable
 			case DataRowAction.Change:
 			case DataRowAction.Add:
 				this.UpdateIndex(e.Row);
+				break;
+			case DataRowAction.Rollback:
+				if (e.Row.RowState != DataRowState.Detached)
+					this.UpdateIndex(e.Row);
 				break;
 		}
 	}

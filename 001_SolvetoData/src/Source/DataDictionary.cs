@@ -260,7 +260,7 @@ namespace Solveto.Data
 		{
 			DeleteRow(key);
 		}
-		public void Clear() { DataTable.Rows.Clear(); }
+		public void Clear() { foreach (DataRow row in DataTable.Select()) row.Delete(); }
 		public ICollection Keys { get { return new ColumnSelector(DataTable, KeyColumn); } }
 		public ICollection Values { get { throw new NotImplementedException(); } }
 		IDictionaryEnumerator IDictionary.GetEnumerator() { throw new NotImplementedException();  }

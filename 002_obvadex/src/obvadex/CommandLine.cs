@@ -154,6 +154,11 @@ public class CommandLineParser
         this._args.CopyTo(newArgs, 0);
         Array.Copy(args, startIndex, newArgs, n1, n2);
         this._args = newArgs;
+        if (n1 > 0 && this._iarg >= n1) {
+            // 読み終わっていた場合は、追加した最初の引数から読む
+            this._iarg = n1 - 1;
+            this._ich = 0;
+        }
 
         if (fReadToEnd)
             this.ReadToEnd();
@@ -172,6 +177,8 @@ public class CommandLineParser
 			bool f = this._ich < this._args[this._iarg].Length;
 			if (t == typeof(bool)) {
 				if (f) {
+					if (this.Option >= MaxOptionChars || this._optionTypes[this.Option] == null)
+						throw new InvalidOptionException(this.Option);
 					this._optionArguments[(int)this.Option] = this.OptionArgument;
 					return true;
 				}
@@ -185,7 +192,7 @@ public class CommandLineParser
 			return false;
 
 		string s = this._args[this._iarg];
-		if (s.Length > 0 && s[0] == '-') {
+		if (s.Length > 1 && s[0] == '-') {
 			this._ich = 1;
 			switch (this.Option) {
 			case '\0': // NOP
@@ -254,6 +261,8 @@ public class CommandLineParser
             int ich = this._ich + 1;
             string s = this._args[this._iarg];
             if (ich >= s.Length) {
+                if (this._iarg + 1 >= this._args.Length)
+                    throw new InvalidOptionException(this.Option, string.Format("Option -{0} requires an argument", this.Option));
                 s = this._args[this._iarg+1];
             } else {
                 s = s.Substring(ich);

@@ -57,7 +57,6 @@ public class TraceFilter : TraceListener
                     op2 = op2.Substring(1);
                 if (op2 == "*") {
                     fShowAll = true;
-                    _hide.Clear();
                 } else {
                     _show[op2] = op2;
                     _hide.Remove(op2);

@@ -47,6 +47,10 @@ namespace WwwLog {
                 InsertCommand.Dispose();
                 InsertCommand = null;
             }
+            if (Config != null) {
+                Config.Dispose();
+                Config = null;
+            }
         }
 
         public object this[string key, Scope scope] {
@@ -242,7 +246,7 @@ namespace WwwLog {
                             expression.Append("=" + val);
                         } else {
                             expression.Append(prefix);
-                            ci.Quote(expression, "FK_" + col);
+                            ci.Quote(expression, col);
                             expression.Append("='" + val.Replace("'", "''") + "'");
                         }
                         prefix = " AND ";

@@ -77,22 +77,25 @@ namespace WwwLog {
             cmd.CommandText = "SELECT cs_Referer_.id, cs_Referer_.Value, Count(FK_cs_Referer_) As [Count] FROM cs_Referer_ INNER JOIN wwwlog ON cs_Referer_.id=wwwlog.FK_cs_Referer_ GROUP BY cs_Referer_.id, cs_Referer_.Value";
             cmd.CommandType = CommandType.Text;
             OleDbDataReader rs = cmd.ExecuteReader();
-            while (rs.Read()) {
-                string val = (string)rs["Value"];
-                string[] kws = GetKeywords(val);
+            try {
+                while (rs.Read()) {
+                    string val = (string)rs["Value"];
+                    string[] kws = GetKeywords(val);
 
-                if (kws.Length == 0) {
-                    CheckUrlForKeywordWarning(val);
-                } else {
-                    foreach (string kw in kws) {
-                        if (kw != String.Empty) {
-                            Console.WriteLine(kw + "\t" + rs["Count"]);
+                    if (kws.Length == 0) {
+                        CheckUrlForKeywordWarning(val);
+                    } else {
+                        foreach (string kw in kws) {
+                            if (kw != String.Empty) {
+                                Console.WriteLine(kw + "\t" + rs["Count"]);
+                            }
                         }
                     }
                 }
+            } finally {
+                rs.Close();
+                cmd.Dispose();
             }
-            rs.Close();
-            cmd.Dispose();
         }
 
         public string[] GetKeywords(string url) {

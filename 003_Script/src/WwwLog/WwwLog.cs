@@ -839,7 +839,7 @@ namespace WwwLog
 
 		private string[]  GetMasterFiles(string path, string[] files)
 		{
-			WebClient	client = new WebClient();
+			using WebClient	client = new WebClient();
 			
 			string url = MasterUrl;
 			if (!url.EndsWith("/"))
@@ -874,7 +874,7 @@ namespace WwwLog
 					Trace.WriteLine("Got new master log file: " + filename, "HTTP");
 					noFileDays = MasterSearchDays;
 				} catch (WebException e) {
-					Trace.WriteLine("Searching master log file failed: " + filename + ": " + ((HttpWebResponse)e.Response).StatusCode, "HTTP.ERROR");
+					Trace.WriteLine("Searching master log file failed: " + filename + ": " + (e.Response != null ? ((HttpWebResponse)e.Response).StatusCode.ToString() : e.Message), "HTTP.ERROR");
 					if (e.Status == WebExceptionStatus.ProtocolError && ((HttpWebResponse)e.Response).StatusCode == HttpStatusCode.NotFound)
 					{
 						if (--noFileDays <= 0)
@@ -974,8 +974,11 @@ namespace WwwLog
 			{
 			case '<':
 				StreamReader	stm = new StreamReader(cmdText.Substring(1));
-				Execute(stm);
-				stm.Close();
+				try {
+					Execute(stm);
+				} finally {
+					stm.Close();
+				}
 				break;
 			case '!':
 				ExecuteBuiltin(cmdText.Substring(1));
@@ -1057,8 +1060,10 @@ namespace WwwLog
 				if (fShowCommand)
 					Trace.WriteLine(cmd.CommandText, "SQL");
 			} catch (Exception e) {
-				if (fShowError)
+				if (fShowError) {
 					Trace.WriteLine(String.Format("SQL FAILED: {0}\n{1}", e.Message, cmd.CommandText));
+					throw;
+				}
 			}
 		}
 

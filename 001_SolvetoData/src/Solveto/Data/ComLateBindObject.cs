@@ -78,7 +78,12 @@ namespace Solveto.Data
 		public object InvokeMethod(string name, ref object arg)
 		{
 			if(!IsAttached) throw new NullReferenceException("ComLateBindObject is already released");
-			return _type.InvokeMember(name, BindingFlags.InvokeMethod, null, _object, new Object[]{arg});
+			object[] args = new Object[]{arg};
+			ParameterModifier byRef = new ParameterModifier(1);
+			byRef[0] = true;
+			object ret = _type.InvokeMember(name, BindingFlags.InvokeMethod, null, _object, args, new ParameterModifier[]{byRef}, null, null);
+			arg = args[0];
+			return ret;
 		}
 		
 		public object GetProperty(string name, params object[] args)

@@ -19,6 +19,7 @@ namespace Solveto.Data.DbInfo
 		private DataDictionary _Properties;
 		public System.IO.TextWriter SqlWriter = null; // for debugging purpose
 		public bool IsUpdated = false;
+		private bool _ownsConnection = false;
 		
 		
 		// Literal info
@@ -40,12 +41,17 @@ namespace Solveto.Data.DbInfo
 			Views = new TableInfoCollection(this, "VIEW");
 		}
 		public ConnectionInfo(string connectionString) : this(new OleDbConnection(connectionString))
-		{}
+		{
+			_ownsConnection = true;
+		}
 
 		public void Dispose()
 		{
+			Connection.Disposed -= new System.EventHandler(this.OnConnectionDisposed);
 			Refresh();
 			_infos.Remove(this);
+			if(_ownsConnection)
+				Connection.Dispose();
 		}
 		public static ConnectionInfo GetInstance(OleDbConnection connection)
 		{
@@ -371,15 +377,15 @@ namespace Solveto.Data.DbInfo
 						break;
 
 					case "eq":
-						clause = "='" + child.InnerXml.Replace("'", "''") + "'"; break;
+						clause = "='" + child.InnerText.Replace("'", "''") + "'"; break;
 					case "like":
-						clause = " LIKE '" + child.InnerXml.Replace("'", "''") + "'"; break;
+						clause = " LIKE '" + child.InnerText.Replace("'", "''") + "'"; break;
 					case "begins":
-						clause = " LIKE '" + child.InnerXml.Replace("'", "''") + "%'"; break;
+						clause = " LIKE '" + child.InnerText.Replace("'", "''") + "%'"; break;
 					case "ends":
-						clause = " LIKE '%" + child.InnerXml.Replace("'", "''") + "'"; break;
+						clause = " LIKE '%" + child.InnerText.Replace("'", "''") + "'"; break;
 					case "contains":
-						clause = " LIKE '%" + child.InnerXml.Replace("'", "''") + "%'"; break;
+						clause = " LIKE '%" + child.InnerText.Replace("'", "''") + "%'"; break;
 
 					// Ignore comment node
 					case "#comment":
@@ -434,7 +440,7 @@ namespace Solveto.Data.DbInfo
 
 			string spec = attr.Value;
 			if(spec[0] == '!')
-				return spec.Substring(1) != val;
+				return String.Compare(spec.Substring(1), val, true) != 0;
 
 			return spec.ToUpper() == val.ToUpper();
 		}

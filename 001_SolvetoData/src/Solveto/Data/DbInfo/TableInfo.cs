@@ -325,7 +325,12 @@ namespace Solveto.Data.DbInfo
 			
 			if(table.PrimaryKey != null && table.PrimaryKey.Length > 0) {
 				buf.Append("  <index primarykey='true' columns='");
-				foreach(DataColumn c in table.PrimaryKey) buf.Append(c.ColumnName);
+				string sep = "";
+				foreach(DataColumn c in table.PrimaryKey) {
+					buf.Append(sep);
+					buf.Append(c.ColumnName);
+					sep = ",";
+				}
 				buf.Append("' />");
 				buf.Append(Environment.NewLine);
 			}
