@@ -179,7 +179,7 @@ public class CommandLineParser
 				if (f) {
 					if (this.Option >= MaxOptionChars || this._optionTypes[this.Option] == null)
 						throw new InvalidOptionException(this.Option);
-					this._optionArguments[(int)this.Option] = this.OptionArgument;
+					this._optionArguments[this.Option] = this.OptionArgument;
 					return true;
 				}
 			} else {
@@ -202,7 +202,7 @@ public class CommandLineParser
 					this.Option >= MaxOptionChars ||
 					this._optionTypes[this.Option] == null)
 					throw new InvalidOptionException(this.Option);
-				this._optionArguments[(int)this.Option] = this.OptionArgument;
+				this._optionArguments[this.Option] = this.OptionArgument;
 				break;
 			}
 		} else {

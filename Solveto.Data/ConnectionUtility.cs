@@ -18,8 +18,7 @@ public abstract class ConnectionUtility
 		string cnstr = ConnectionUtility.ShowDialog(owner, "Provider=SQLOLEDB");
 		if (cnstr == null) return null;
 
-		OleDbConnection cn = new OleDbConnection(cnstr);
-		return cn;
+		return new OleDbConnection(cnstr);
 	}
 
 	/// <summary>
@@ -98,8 +97,7 @@ public abstract class ConnectionUtility
 			}
 
 			// cn はInvokingObject だが、Connection と解釈する。
-			string cnstr = (string)adoCntypeinfo.InvokeMember("ConnectionString", BindingFlags.GetProperty, null, adoCn, new object[] { });
-			return cnstr;
+			return (string)adoCntypeinfo.InvokeMember("ConnectionString", BindingFlags.GetProperty, null, adoCn, new object[] { });
 		}
 		catch (TargetInvocationException e)
 		{
@@ -153,10 +151,7 @@ public abstract class ConnectionUtility
 				throw new InvalidCastException(string.Format("File {0} is invalid", path));
 			}
 
-			Group g = m.Groups["cn"];
-			string cnstr = g.Value;
-
-			return new OleDbConnection(cnstr);
+			return new OleDbConnection(m.Groups["cn"].Value);
 		}
 	}
 

@@ -120,10 +120,7 @@ public class DataDictionary : DataDictionaryBase
 	{
 		get
 		{
-			ConnectionInfo ct = ConnectionInfo;
-			TableInfo t = ct.Tables[TableName];
-
-			return t;
+			return ConnectionInfo.Tables[TableName];
 		}
 	}
 

@@ -79,8 +79,7 @@ public class HashIndex : IDisposable
 	{
 		get
 		{
-			DataRow row = (DataRow)_hash[key];
-			return row;
+			return (DataRow)_hash[key];
 		}
 	}
 

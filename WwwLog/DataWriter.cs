@@ -37,8 +37,7 @@ namespace WwwLog {
 
             CreteParameterWriters(cmd);
             Config = new DataDictionary(cmd.Connection, "Config", "Name", "Value");
-            ConnectionInfo connectionInfo = this.ConnectionInfo;
-            ReadConfig(connectionInfo.GlobalProperties);
+            ReadConfig(this.ConnectionInfo.GlobalProperties);
             ReadConfig(Config);
         }
 
@@ -58,8 +57,7 @@ namespace WwwLog {
                 return _hashes[(int)scope][key];
             }
             set {
-                int index = (int)scope;
-                _hashes[index][key] = value;
+                _hashes[(int)scope][key] = value;
             }
         }
 
@@ -79,8 +77,7 @@ namespace WwwLog {
         }
 
         public string GetString(string key) {
-            string val = Convert.ToString(this[key]);
-            return val;
+            return Convert.ToString(this[key]);
         }
 
         private static char[] expressionSeparator = new char[] {'='};

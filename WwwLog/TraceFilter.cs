@@ -98,8 +98,7 @@ public class TraceFilter : TraceListener
 
     private bool IsCategoryOk(string category)
     {
-        bool f = this._IsCategoryOk(category);
-        return f;
+        return this._IsCategoryOk(category);
     }
 
     /// <summary>

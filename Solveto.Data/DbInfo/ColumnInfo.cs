@@ -14,17 +14,16 @@ namespace Solveto.Data.DbInfo
 			_row = row;
 
 			// Column.ColumnName
-			DataColumn column = this;
-			column.ColumnName = GetString("COLUMN_NAME");
+			ColumnName = GetString("COLUMN_NAME");
 
 			// Column.AllowDBNull
-			column.AllowDBNull = GetBoolean("IS_NULLABLE");
+			AllowDBNull = GetBoolean("IS_NULLABLE");
 			
 			// Column.DefaultValue
-			column.DefaultValue = row["COLUMN_DEFAULT"];
+			DefaultValue = row["COLUMN_DEFAULT"];
 			
 			// Column.MaxLength
-			column.MaxLength = GetInt("CHARACTER_MAXIMUM_LENGTH", -1);
+			MaxLength = GetInt("CHARACTER_MAXIMUM_LENGTH", -1);
 
 			// OleDbType
 			System.Data.OleDb.OleDbType t = (System.Data.OleDb.OleDbType) GetInt("DATA_TYPE");

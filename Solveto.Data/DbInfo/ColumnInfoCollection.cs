@@ -4,7 +4,7 @@ using Solveto.Data.DbInfo;
 
 namespace Solveto.Data.DbInfo
 {
-	public partial class ColumnInfoCollection : OleDbSchemaTable
+	public class ColumnInfoCollection : OleDbSchemaTable
 	{
 		private Hashtable _columns;
 
