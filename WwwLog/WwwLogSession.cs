@@ -71,8 +71,8 @@ namespace WwwLog
 						long id = reader.GetInt64(0);
 						int site = reader.GetInt32(2);
 						DateTime dt = reader.GetDateTime(3);
-						object ipio = reader[4];
-						object user_agentio = reader[5];
+						object ip = reader[4];
+						object user_agent = reader[5];
 						rows++;
 
 						if (site1 != site) {
@@ -82,12 +82,12 @@ namespace WwwLog
 						else if (rows % 1000000 == 0) {
 							Clear(dt);
 						}
-						if (rows % 10000 == 0) {
+						if (rows % WwwLog.TimeTickPerLines == 0) {
 							TimeSpan ts1 = DateTime.Now - sws;
 							Trace.WriteLine(string.Format("Session tracking elapsed {0:hh\\:mm\\:ss} ({2} rows, {1:F4}/row)", ts1, ts1.TotalSeconds/rows, rows), "TIME.TICK");
 						}
 
-						Session session = GetSession(dt, ipio, user_agentio);
+						Session session = GetSession(dt, ip, user_agent);
 						if (session.IsNewSession) {
 							if (!reader.IsDBNull(1)) {
 								paramId.Value = id;
@@ -106,7 +106,7 @@ namespace WwwLog
 							}
 							session.LastAccessTime = dt;
 						}
-						if (nupdate % 1000 == 0) {
+						if (nupdate % WwwLog.CommitPerLines == 0) {
 							cmdCommit.ExecuteNonQuery();
 							cmdBeginTransaction.ExecuteNonQuery();
 						}
