@@ -5,7 +5,7 @@ using System.Threading;
 using Xunit;
 using static Wlog;
 
-/// <summary>The jobs of wlog's command line, run as a user runs them: mono wlog.exe ...</summary>
+/// <summary>wlog's commands, run as a user runs them: mono wlog.exe ...</summary>
 public class CommandTests
 {
 	private readonly string dir = NewDir();

@@ -10,7 +10,7 @@ using Solveto.Data.DbInfo;
 using Xunit;
 using static Wlog;
 
-/// <summary>The library calls of the parts, reached by other programs.</summary>
+/// <summary>The library calls, reached by other programs.</summary>
 public class LibraryTests
 {
 	private readonly string mdb = Path.Combine(NewDir(), "lib.mdb");

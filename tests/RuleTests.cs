@@ -3,7 +3,7 @@ using System.Net;
 using Xunit;
 using static Wlog;
 
-/// <summary>The rules, branches and error paths that the jobs rest on.</summary>
+/// <summary>The rules, branches and error paths that the commands rest on.</summary>
 public class RuleTests
 {
 	private readonly string dir = NewDir();
